@@ -132,6 +132,7 @@ $(process child.sh 'true 0' "$D/work" true)"
     start_service restart
     expect "Restart yes, y and true start again" wait_for 30 eval \
         "[ \$(count_started restart yes) -ge 2 -a \$(count_started restart y) -ge 2 -a \$(count_started restart true) -ge 2 ]"
+    # "once" comes first, so a wrong restart of it would come before those
     expect "no Restart starts once" test "$(count_started restart once)" = 1
     expect "restart logged" has_line "$D/bin/xywinservice.log" "Restarting program: $D/work"
     stop_service restart
