@@ -30,13 +30,14 @@ run_test() {
     if [ $m_bFailed = 0 ]; then nPass=$((nPass + 1)); else nFail=$((nFail + 1)); echo "FAIL: $1"; fi
 }
 
-# make_service NAME SETTINGS: a copy of the build in $T/NAME/bin with its settings, a child
+# make_service NAME SETTINGS: a copy of the build in $T/NAME/bin with its settings (the shortest
+# pauses), a child
 # program child.sh in work/ and bin/, which notes "TAG PID DIR" in $T/NAME/started and sleeps
 make_service() {
     local D=$T/$1
     mkdir -p "$D/work"
     cp -r "$T/build" "$D/bin"
-    printf '<?xml version="1.0"?>\n<Configuration>\n<ServiceName>TestSvc</ServiceName>\n%s\n</Configuration>\n' \
+    printf '<?xml version="1.0"?>\n<Configuration>\n<ServiceName>TestSvc</ServiceName>\n<PauseStart>100</PauseStart><PauseEnd>100</PauseEnd>\n%s\n</Configuration>\n' \
         "$2" > "$D/bin/xywinservice.xml"
     printf '#!/bin/sh\necho "$1 $$ $(pwd)" >> %s/started\nexec sleep "$2"\n' "$D" > "$D/work/child.sh"
     chmod +x "$D/work/child.sh"
@@ -90,7 +91,7 @@ alive() {
 
 test_start() {
     local D=$T/svc
-    make_service svc "<CheckProcessSeconds>60</CheckProcessSeconds><PauseStart>100</PauseStart><PauseEnd>100</PauseEnd>
+    make_service svc "<CheckProcessSeconds>60</CheckProcessSeconds>
 $(process child.sh 'first 3600' "$D/work" yes)
 $(process '' 'empty 3600' "$D/work" yes)
 $(process missing.sh 'missing 3600' "$D/work" yes)
@@ -124,7 +125,7 @@ test_stop() {
 
 test_restart() {
     local D=$T/restart
-    make_service restart "<CheckProcessSeconds>1</CheckProcessSeconds><PauseStart>100</PauseStart><PauseEnd>100</PauseEnd>
+    make_service restart "<CheckProcessSeconds>1</CheckProcessSeconds>
 $(process child.sh 'once 0' "$D/work" '')
 $(process child.sh 'yes 0' "$D/work" Yes)
 $(process child.sh 'y 0' "$D/work" y)
@@ -140,7 +141,7 @@ $(process child.sh 'true 0' "$D/work" true)"
 
 test_settings_rules() {
     local D=$T/rules
-    make_service rules "<LogFilePath>$D/elsewhere.log</LogFilePath><CheckProcessSeconds>0</CheckProcessSeconds><PauseStart>100</PauseStart><PauseEnd>100</PauseEnd>
+    make_service rules "<LogFilePath>$D/elsewhere.log</LogFilePath><CheckProcessSeconds>0</CheckProcessSeconds>
 $(process child.sh 'once 0' "$D/work" yes)
 $(process child.sh 'stay 3600' "$D/work" no)"
     start_service rules
