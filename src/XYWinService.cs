@@ -168,6 +168,9 @@ namespace XYWinService
             // Restart flags are indexed in step with m_pProcess; entries without a FilePath stay
             // null and are never restarted.
             bool[] aIsRestart = new bool[oProcNodes.Count];
+            // A failed start leaves its Process closed, with no program to check; such entries
+            // are started again at the next check.
+            bool[] aIsStarted = new bool[oProcNodes.Count];
 
             for (int i=0; i<m_pProcess.Length; i++) {
                 m_pProcess[i] = null;
@@ -205,6 +208,7 @@ namespace XYWinService
                         m_pProcess[i].StartInfo = psi;
                         WriteLog("Starting program: " + sFilePath);
                         m_pProcess[i].Start();
+                        aIsStarted[i] = true;
 
                     }
                     catch (Exception exc) {
@@ -240,17 +244,19 @@ namespace XYWinService
                                 // if auto start, check if process has exited 
                                 // and restart it
                                 try {
-                                    if (m_pProcess[i].HasExited) {
+                                    if (!aIsStarted[i] || m_pProcess[i].HasExited) {
                                         WriteLog("Restarting program: " + m_pProcess[i].StartInfo.FileName);
                                         // Restarting reuses the same Process object and its
                                         // StartInfo, so the program starts with the original path
                                         // and arguments.
                                         m_pProcess[i].Start();
+                                        aIsStarted[i] = true;
                                     }
                                 }
                                 catch (Exception exc) {
                                     WriteLog(exc);
                                     m_pProcess[i].Close();
+                                    aIsStarted[i] = false;
                                 }
                             }
                         }

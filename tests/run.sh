@@ -129,10 +129,20 @@ test_restart() {
 $(process child.sh 'once 0' "$D/work" '')
 $(process child.sh 'yes 0' "$D/work" Yes)
 $(process child.sh 'y 0' "$D/work" y)
-$(process child.sh 'true 0' "$D/work" true)"
+$(process child.sh 'true 0' "$D/work" true)
+$(process flaky.sh 'flaky 3600' "$D/work" yes)"
+    cp "$D/work/child.sh" "$D/work/flaky.sh"
     start_service restart
     expect "Restart yes, y and true start again" wait_for 30 eval \
         "[ \$(count_started restart yes) -ge 2 -a \$(count_started restart y) -ge 2 -a \$(count_started restart true) -ge 2 ]"
+    # a restart that fails once is tried again at a later check
+    wait_for 30 eval "[ \$(count_started restart flaky) = 1 ]"
+    chmod -x "$D/work/flaky.sh"
+    kill $(grep '^flaky ' "$D/started" | cut -d' ' -f2)
+    expect "failed restart logged" wait_for 30 eval \
+        "grep -A3 'Restarting program: .*flaky.sh' $D/bin/xywinservice.log | grep -q '^Error: '"
+    chmod +x "$D/work/flaky.sh"
+    expect "started after a failed restart" wait_for 30 eval "[ \$(count_started restart flaky) = 2 ]"
     # "once" comes first, so a wrong restart of it would come before those
     expect "no Restart starts once" test "$(count_started restart once)" = 1
     expect "restart logged" has_line "$D/bin/xywinservice.log" "Restarting program: $D/work"
