@@ -31,8 +31,8 @@ run_test() {
 }
 
 # make_service NAME SETTINGS: a copy of the build in $T/NAME/bin with its settings (the shortest
-# pauses), a child
-# program child.sh in work/ and bin/, which notes "TAG PID DIR" in $T/NAME/started and sleeps
+# pauses), and a child program child.sh in work/ and bin/, which notes "TAG PID DIR" in
+# $T/NAME/started and sleeps
 make_service() {
     local D=$T/$1
     mkdir -p "$D/work"
