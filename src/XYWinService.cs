@@ -99,12 +99,12 @@ namespace XYWinService
 
                     // file must be locked before creating and writing
                     if (m_oWriter == null) {
-                        bool fesxt = File.Exists(m_sLogFilePath);
+                        bool fLogExists = File.Exists(m_sLogFilePath);
                         // The writer opens in append mode and stays open between calls; the header
                         // is written only when this call creates the file.
                         m_oWriter = new StreamWriter(m_sLogFilePath, true, Encoding.UTF8);
                         // write configs if creating a new log file
-                        if (!fesxt) {
+                        if (!fLogExists) {
                             m_oWriter.Write(
                             "\r\n" +
                             "MachineName: " + Environment.MachineName + "\r\n" +
